@@ -1,6 +1,6 @@
 using System;
 using System.Text;
-using Dallatix.IO.Ports;
+using System.IO.Ports;
 using System.Threading;
 
 
@@ -96,15 +96,6 @@ namespace Dallatix
             Thread.Sleep(150);
             WriteChar('!');
         }
-
-        public override void AskVersion()
-        {
-            WriteChar('?');
-            Thread.Sleep(150);
-            WriteChar('?');
-            Thread.Sleep(150);
-            WriteChar('?');
-        }
     }
 
     public class CDCConnection : USBSerialConnection
@@ -172,7 +163,7 @@ namespace Dallatix
         {
             const string USBDevicePath = "usb#vid_09d8&pid_0428#";
 
-            string[] Devices = DeviceManagement.FindDevicesFromGuid(Guids.DeviceSetupClassUnknownCCID);
+            string[] Devices = DeviceManagement.FindDevicesFromGuid(Guids.DeviceSetupClassUnknownCCID).ToArray();
             foreach (string Device in Devices)
             {
                 // The prefix is compared after upper-casing, while USBDevicePath is lower case.

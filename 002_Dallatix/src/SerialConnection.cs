@@ -1,5 +1,6 @@
 using System;
-using Dallatix.IO.Ports;
+using System.IO.Ports;
+using System.Threading;
 
 namespace Dallatix
 {
@@ -36,6 +37,15 @@ namespace Dallatix
         public override void Open(  )
         {
             Port.Open();
+        }
+
+        public override void AskVersion()
+        {
+            WriteChar('?');
+            Thread.Sleep(150);
+            WriteChar('?');
+            Thread.Sleep(150);
+            WriteChar('?');
         }
 
         public override void Close()

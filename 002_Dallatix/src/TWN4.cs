@@ -908,6 +908,7 @@ namespace Dallatix
             else
             {
                 RS232Connection Conn = new RS232Connection(PortName);
+                VersionString = ReadSerialRepsonse(Conn);
             }
             return VersionString;
         }

@@ -37,6 +37,11 @@ namespace makeapp {
     public static string WSName;
     public static string UserDomain;
     public static string UserName;
+    /// <summary>
+    /// Host of the crypto server that signs apps; the environment variable CRYPTOSERVER overrides
+    /// the default.
+    /// </summary>
+    public static string CryptoServer;
 
     /// <summary>
     /// Returns false when Arg is not this option, so callers can try each letter in turn. Throws on
@@ -179,6 +184,9 @@ namespace makeapp {
       WSName = ReadEnvironmentVariable("COMPUTERNAME");
       UserDomain = ReadEnvironmentVariable("USERDOMAIN");
       UserName = ReadEnvironmentVariable("USERNAME");
+      CryptoServer = Environment.GetEnvironmentVariable("CRYPTOSERVER");
+      if (CryptoServer == null)
+        CryptoServer = "10.10.2.15";
     }
   }
 }

@@ -138,7 +138,7 @@ namespace makeapp {
       TcpClientConnection Conn = null;
       CryptoProtocol.CalcHashResult Result;
       try {
-        Conn = new TcpClientConnection("10.10.2.15", 41953);
+        Conn = new TcpClientConnection(Global.CryptoServer, 41953);
         Conn.Open();
         CryptoClient Client = new CryptoClient(Conn);
 

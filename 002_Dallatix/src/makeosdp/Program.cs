@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using Dallatix;
-using Dallatix.TWN4;
+using static Dallatix.TWN4;
 
 
 namespace makeosdp
