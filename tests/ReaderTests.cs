@@ -85,25 +85,27 @@ namespace Dallatix.Tests
         }
 
         [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void CustomEncryptedAppNeedsTheReadersKeyID(bool SameKeyID)
+        [InlineData(0, null)]
+        [InlineData(1, "App is not compatible!")]
+        [InlineData(2, "Inconsistent custom key on TWN4")]
+        public void CustomEncryptedAppNeedsTheReadersKeyID(int KeyIDChange, string Error)
         {
             string FileName = MakeImage("-dK1", "-k" + KeyHex);
             byte[] KeyID = SHA256.HashData(Convert.FromHexString(KeyHex)).Take(4).ToArray();
-            if (!SameKeyID)
-                KeyID[3] ^= 1;
+            KeyID[3] ^= (byte)KeyIDChange;
             byte[] Info = TWN4.InfoFlash.BuildTLV(TWN4.InfoFlash.Types.CUSTOM_KEY, Convert.FromHexString(KeyHex))
                 .Concat(TWN4.InfoFlash.BuildTLV(TWN4.InfoFlash.Types.CUSTOM_KEYID, KeyID))
                 .Concat(TWN4.InfoFlash.BuildTLV(TWN4.InfoFlash.Types.CUSTOM_KEYNAME, Encoding.ASCII.GetBytes("K1"))).ToArray();
-            using (Device Dev = new Device("-tC0", "-i" + Convert.ToHexString(Info)))
+            // Case 2: an encrypted reader whose info block holds no key.
+            using (Device Dev = (KeyIDChange == 2) ? new Device("-tC0") : new Device("-tC0", "-i" + Convert.ToHexString(Info)))
             {
                 TWN4 Reader = new TWN4(Dev.Port);
                 RS232Programmer Prog = ConnectBootloader(Reader);
                 TWN4.FlashImage Img = new TWN4.FlashImage(FileName);
-                if (!SameKeyID)
+                if (Error != null)
                 {
-                    Assert.Equal("App is not compatible!", Assert.Throws<ApplicationException>(() => Reader.ProgramFirmware(Prog, Img, Prog.ReadVersion())).Message);
+                    Assert.Equal(Error, Assert.Throws<ApplicationException>(() => Reader.ProgramFirmware(Prog, Img, Prog.ReadVersion())).Message);
+                    Prog.Close();
                     return;
                 }
                 Reader.ProgramFirmware(Prog, Img, Prog.ReadVersion());

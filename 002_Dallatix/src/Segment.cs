@@ -5,12 +5,11 @@ using System.IO;
 namespace Dallatix
 {
     /// <summary>
-    /// Order of the bytes of a word wider than 8 bits in an Intel HEX file.
+    /// Order of the bytes of a word in an Intel HEX file.
     /// </summary>
     public enum ByteOrder
     {
-        LITTLEENDIAN,
-        BIGENDIAN
+        LITTLEENDIAN
     }
 
     /// <summary>
@@ -177,12 +176,11 @@ namespace Dallatix
 
         /// <summary>
         /// Reads data (00), end of file (01), extended segment address (02) and extended linear
-        /// address (04) records; start address records (03, 05) are skipped. Every line's checksum
-        /// is checked.
+        /// address (04) records, one byte a word; start address records (03, 05) are skipped.
+        /// Every line's checksum is checked.
         /// </summary>
         public void LoadIntelHex(string FileName, ByteOrder ByteOrder)
         {
-            int BytesPerWord = (BitsPerWord + 7) / 8;
             uint BaseAddress = 0;
             string[] Lines = File.ReadAllLines(FileName);
             for (int LineNo = 1; LineNo <= Lines.Length; LineNo++)
@@ -202,15 +200,7 @@ namespace Dallatix
                 switch (Record[3])
                 {
                     case 0x00:
-                        for (int i = 0; i < Record[0]; i++)
-                        {
-                            uint ByteAddress = BaseAddress + Offset + (uint)i;
-                            uint Address = ByteAddress / (uint)BytesPerWord;
-                            int Shift = 8 * (int)(ByteAddress % BytesPerWord);
-                            if (ByteOrder == ByteOrder.BIGENDIAN)
-                                Shift = 8 * (BytesPerWord - 1) - Shift;
-                            SetValue(Address, GetValueDefault(Address, 0) | ((uint)Record[4 + i] << Shift));
-                        }
+                        SetBytes(BaseAddress + Offset, Tools.CopyBytesFrom(Record, 4, Record[0]));
                         break;
                     case 0x01:
                         return;
