@@ -14,6 +14,12 @@ namespace Dallatix.Tests
     {
         public const uint CodeStart = 0x08010000;
 
+        /// <summary>
+        /// App code in two pieces with a gap, and in one short piece.
+        /// </summary>
+        public static readonly (uint, byte[])[] GappedCode = { (CodeStart, Bytes(0x20, 76)), (CodeStart + 0x100, Bytes(0xA0, 3)) };
+        public static readonly (uint, byte[])[] ShortCode = { (CodeStart, Bytes(0x20, 40)) };
+
         public static string TempDir()
         {
             string Dir = Path.Combine(Path.GetTempPath(), "dallatix-" + Guid.NewGuid().ToString("N"));
@@ -121,6 +127,14 @@ namespace Dallatix.Tests
             foreach ((uint Address, byte[] Data) in Pieces)
                 Data.CopyTo(Area, Address - CodeStart);
             return Area;
+        }
+
+        /// <summary>
+        /// Stores the CRC-32 of everything after the CRC field at code start + 4, as makeapp does.
+        /// </summary>
+        public static void SetCRC(byte[] Area)
+        {
+            BitConverter.GetBytes(Crc32(Area, 8, Area.Length - 8)).CopyTo(Area, 4);
         }
 
         /// <summary>

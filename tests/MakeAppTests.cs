@@ -9,7 +9,6 @@ namespace Dallatix.Tests
 {
     public class MakeAppTests
     {
-        private static readonly (uint, byte[])[] Pieces = { (Helpers.CodeStart, Helpers.Bytes(0x20, 76)), (Helpers.CodeStart + 0x100, Helpers.Bytes(0xA0, 3)) };
         private const string KeyHex = "00112233445566778899AABBCCDDEEFF";
 
         private static Image Load(string FileName)
@@ -23,7 +22,7 @@ namespace Dallatix.Tests
         public void HexFileBecomesAnAppImageWithItsCRC()
         {
             string Dir = Helpers.TempDir();
-            Helpers.WriteHex(Path.Combine(Dir, "app.hex"), Pieces);
+            Helpers.WriteHex(Path.Combine(Dir, "app.hex"), Helpers.GappedCode);
 
             (int Rc, string Output) = Helpers.Run("makeapp", Dir, "-v4", "-tTWN4", "-nDoor", "-b0102", "-happ.hex", "-oapp.bix");
 
@@ -37,8 +36,8 @@ namespace Dallatix.Tests
             Assert.Equal("Door", Info.GetString(256));
             // The code is kept in whole 8-byte groups, padded with 0xFF; the CRC-32 of everything
             // after the CRC field up to the end of the app area lies at code start + 4.
-            byte[] Area = Helpers.AppArea(Pieces);
-            BitConverter.GetBytes(Helpers.Crc32(Area, 8, Area.Length - 8)).CopyTo(Area, 4);
+            byte[] Area = Helpers.AppArea(Helpers.GappedCode);
+            Helpers.SetCRC(Area);
             Segment Code = Img.Segments["appcode"];
             Assert.Equal(new uint[] { Helpers.CodeStart, Helpers.CodeStart + 0x100 }, Code.Blocks.Select(b => b.StartAddress));
             Assert.Equal(Area.Take(80), Code.GetBytes(Helpers.CodeStart, 80));
@@ -49,7 +48,7 @@ namespace Dallatix.Tests
         public void HexLineWithWrongChecksumIsReportedWithItsNumber()
         {
             string Dir = Helpers.TempDir();
-            Helpers.WriteHex(Path.Combine(Dir, "app.hex"), Pieces);
+            Helpers.WriteHex(Path.Combine(Dir, "app.hex"), Helpers.GappedCode);
             string[] Lines = File.ReadAllLines(Path.Combine(Dir, "app.hex"));
             Lines[2] = Lines[2].Substring(0, Lines[2].Length - 2) + "00";
             File.WriteAllLines(Path.Combine(Dir, "app.hex"), Lines);
@@ -68,7 +67,7 @@ namespace Dallatix.Tests
             byte[] Key = Convert.FromHexString(KeyHex);
             byte[] FirmwareCode = Helpers.Bytes(0x40, 24);
             Helpers.WriteFirmware(Path.Combine(Dir, "fw.bix"), FirmwareCode, Helpers.Bytes(0x70, 8));
-            Helpers.WriteHex(Path.Combine(Dir, "app.hex"), Pieces);
+            Helpers.WriteHex(Path.Combine(Dir, "app.hex"), Helpers.GappedCode);
 
             (int Rc, string Output) = Helpers.Run("makeapp", Dir, "-tTWN4", "-nDoor", "-ifw.bix", "-happ.hex", "-dK1", "-k" + KeyHex, "-oenc.bix");
 
@@ -90,7 +89,7 @@ namespace Dallatix.Tests
             Assert.Equal(9u, Img.Segments[2].GetValue(0));
             Segment Code = Img.Segments[3];
             byte[] Plain = Helpers.DecryptCBC(Key, Img.Segments[2].GetBytes(0x200, 8), Code.GetBytes(Helpers.CodeStart, 80).Concat(Code.GetBytes(Helpers.CodeStart + 0x100, 8)).ToArray());
-            Assert.Equal(Helpers.AppArea(Pieces).Skip(8).Take(72), Plain.Skip(8).Take(72));
+            Assert.Equal(Helpers.AppArea(Helpers.GappedCode).Skip(8).Take(72), Plain.Skip(8).Take(72));
             Assert.Equal(new byte[] { 0xA0, 0xA1, 0xA2, 0xFF }, Plain.Skip(80).Take(4));
 
             (Rc, Output) = Helpers.Run("makeapp", Dir, "-tTWN4", "-nDoor", "-ienc.bix", "-happ.hex", "-dK1", "-k" + KeyHex, "-oagain.bix");
@@ -105,7 +104,7 @@ namespace Dallatix.Tests
             string Dir = Helpers.TempDir();
             Helpers.WriteFirmware(Path.Combine(Dir, "fw1.bix"), Helpers.Bytes(0x10, 16), Helpers.Bytes(0, 8));
             Helpers.WriteFirmware(Path.Combine(Dir, "fw2.bix"), Helpers.Bytes(0x50, 32), Helpers.Bytes(8, 8));
-            Helpers.WriteHex(Path.Combine(Dir, "app.hex"), Pieces);
+            Helpers.WriteHex(Path.Combine(Dir, "app.hex"), Helpers.GappedCode);
             Assert.Equal(0, Helpers.Run("makeapp", Dir, "-tTWN4", "-nDoor", "-happ.hex", "-oapp.bix").Item1);
 
             (int Rc, string Output) = Helpers.Run("makeapp", Dir, "-v4", "-tTWN4", "-ifw1.bix", "-ifw2.bix", "-aapp.bix", "-oall.bix");
@@ -137,7 +136,7 @@ namespace Dallatix.Tests
         public void OptionErrorsAreReportedWithExitCode1(string Message, params string[] Args)
         {
             string Dir = Helpers.TempDir();
-            Helpers.WriteHex(Path.Combine(Dir, "app.hex"), Pieces);
+            Helpers.WriteHex(Path.Combine(Dir, "app.hex"), Helpers.GappedCode);
 
             (int Rc, string Output) = Helpers.Run("makeapp", Dir, Args);
 

@@ -10,7 +10,6 @@ namespace Dallatix.Tests
 {
     public class MakeOsdpTests
     {
-        private static readonly (uint, byte[])[] Pieces = { (Helpers.CodeStart, Helpers.Bytes(0x20, 40)) };
 
         private static byte[] Int(int Value)
         {
@@ -23,14 +22,15 @@ namespace Dallatix.Tests
         public void AppImageBecomesOsdpImageVersion2(string Format)
         {
             string Dir = Helpers.TempDir();
-            Helpers.WriteHex(Path.Combine(Dir, "app.hex"), Pieces);
+            Helpers.WriteHex(Path.Combine(Dir, "app.hex"), Helpers.ShortCode);
             Assert.Equal(0, Helpers.Run("makeapp", Dir, Format, "-tTWN4", "-nDoor", "-happ.hex", "-oapp.bix").Item1);
 
             (int Rc, string Output) = Helpers.Run("makeosdp", Dir, "-v2", "-b00050003", "-iapp.bix", "-oapp.osdp");
 
             Assert.True(Rc == 0, Output);
-            byte[] Code = Helpers.AppArea(Pieces).Take(40).ToArray();
-            BitConverter.GetBytes(Helpers.Crc32(Helpers.AppArea(Pieces), 8, 0x10000 - 8)).CopyTo(Code, 4);
+            byte[] Area = Helpers.AppArea(Helpers.ShortCode);
+            Helpers.SetCRC(Area);
+            byte[] Code = Area.Take(40).ToArray();
             List<byte> Expected = new List<byte> { 2, 0, 0, 5, 0, 3 };
             Expected.AddRange(Int(0));
             Expected.Add(0);
@@ -46,7 +46,7 @@ namespace Dallatix.Tests
         {
             string Dir = Helpers.TempDir();
             Helpers.WriteFirmware(Path.Combine(Dir, "fw.bix"), Helpers.Bytes(0x40, 16), Helpers.Bytes(0x70, 8));
-            Helpers.WriteHex(Path.Combine(Dir, "app.hex"), Pieces);
+            Helpers.WriteHex(Path.Combine(Dir, "app.hex"), Helpers.ShortCode);
             Assert.Equal(0, Helpers.Run("makeapp", Dir, "-tTWN4", "-nDoor", "-ifw.bix", "-happ.hex", "-dK1", "-k00112233445566778899AABBCCDDEEFF", "-oenc.bix").Item1);
 
             (int Rc, string Output) = Helpers.Run("makeosdp", Dir, "-v0", "-b00050003", "-ienc.bix", "-oenc.osdp");

@@ -13,7 +13,6 @@ namespace Dallatix.Tests
     /// </summary>
     public class ReaderTests
     {
-        private static readonly (uint, byte[])[] Pieces = { (Helpers.CodeStart, Helpers.Bytes(0x20, 40)) };
         private const string KeyHex = "00112233445566778899AABBCCDDEEFF";
 
         /// <summary>
@@ -22,7 +21,7 @@ namespace Dallatix.Tests
         private static string MakeImage(params string[] Options)
         {
             string Dir = Helpers.TempDir();
-            Helpers.WriteHex(Path.Combine(Dir, "app.hex"), Pieces);
+            Helpers.WriteHex(Path.Combine(Dir, "app.hex"), Helpers.ShortCode);
             Helpers.WriteFirmware(Path.Combine(Dir, "fw.bix"), Helpers.Bytes(0x40, 24), Helpers.Bytes(0x70, 8));
             (int Rc, string Output) = Helpers.Run("makeapp", Dir, new[] { "-tTWN4", "-nDoor", "-happ.hex", "-oimage.bix" }.Concat(Options).ToArray());
             Assert.True(Rc == 0, Output);

@@ -15,7 +15,6 @@ namespace Dallatix.Tests
     /// </summary>
     public class SigningTests
     {
-        private static readonly (uint, byte[])[] Pieces = { (Helpers.CodeStart, Helpers.Bytes(0x20, 76)), (Helpers.CodeStart + 0x100, Helpers.Bytes(0xA0, 3)) };
 
         private static Process StartServer()
         {
@@ -26,18 +25,18 @@ namespace Dallatix.Tests
         public void SignedAppHoldsTheServersHashBeforeItsCRC()
         {
             string Dir = Helpers.TempDir();
-            Helpers.WriteHex(Path.Combine(Dir, "app.hex"), Pieces);
+            Helpers.WriteHex(Path.Combine(Dir, "app.hex"), Helpers.GappedCode);
             Process Server = StartServer();
             (int Rc, string Output) = Helpers.Run("makeapp", Dir, "-tTWN4", "-nDoor", "-s1", "-happ.hex", "-oapp.bix");
             Helpers.Stop(Server);
 
             Assert.True(Rc == 0, Output);
             // The hash covers code start + 48 up to the last stored byte, gaps read as 0xFF.
-            byte[] Area = Helpers.AppArea(Pieces);
+            byte[] Area = Helpers.AppArea(Helpers.GappedCode);
             byte[] Hash = SHA1.HashData(Area.Skip(48).Take(0x103 - 48).ToArray());
             Assert.Contains("Hash: " + Convert.ToHexString(Hash), Output);
             Hash.CopyTo(Area, 28);
-            BitConverter.GetBytes(Helpers.Crc32(Area, 8, Area.Length - 8)).CopyTo(Area, 4);
+            Helpers.SetCRC(Area);
             Image Img = new Image();
             Img.Load(Path.Combine(Dir, "app.bix"));
             Assert.Equal(Area.Take(80), Img.Segments["appcode"].GetBytes(Helpers.CodeStart, 80));
@@ -47,7 +46,7 @@ namespace Dallatix.Tests
         public void SigningFailsWithoutServerOrUserName()
         {
             string Dir = Helpers.TempDir();
-            Helpers.WriteHex(Path.Combine(Dir, "app.hex"), Pieces);
+            Helpers.WriteHex(Path.Combine(Dir, "app.hex"), Helpers.GappedCode);
             File.WriteAllText(Path.Combine(Dir, "SIGN"), "");
 
             (int Rc, string Output) = Helpers.Run("makeapp", Dir, "-tTWN4", "-nDoor", "-happ.hex", "-oapp.bix");
