@@ -121,6 +121,31 @@ namespace Dallatix.Tests
         }
 
         [Fact]
+        public void ReadsTheInfoBlockFromItsAddress()
+        {
+            using (Device Dev = new Device("-i" + Convert.ToHexString(Helpers.Bytes(0, 32))))
+            {
+                RS232Programmer Prog = ConnectBootloader(new TWN4(Dev.Port));
+                Assert.Equal(Helpers.Bytes(0x10, 8), Prog.ReadInfoBlock(0x10, 8));
+                Prog.Close();
+            }
+        }
+
+        [Fact]
+        public void EmptyCodeBlockIsAnInvalidImage()
+        {
+            TWN4.FlashImage Img = new TWN4.FlashImage(MakeImage());
+            Img.Apps[0].Code.Blocks[0].Data.Clear();
+            using (Device Dev = new Device())
+            {
+                TWN4 Reader = new TWN4(Dev.Port);
+                RS232Programmer Prog = ConnectBootloader(Reader);
+                Assert.Equal("Invalid image", Assert.Throws<ApplicationException>(() => Reader.ProgramFirmware(Prog, Img, Prog.ReadVersion())).Message);
+                Prog.Close();
+            }
+        }
+
+        [Fact]
         public void SimpleProtocolCallsInASCII()
         {
             using (Device Dev = new Device("-g40,37,0102030405"))

@@ -279,11 +279,10 @@ namespace Dallatix
         /// <returns>Content of info block</returns>
         public byte[] ReadInfoBlock(int Address, int Count)
         {
-            // The request always sends address 0, and the Address argument is not used. The reply
-            // must be exactly 1 + Count bytes, and Count bytes after the status are returned.
+            // The reply must be exactly 1 + Count bytes, and Count bytes after the status are returned.
             return Tools.CopyBytesFrom(
             WriteCommandReadResponse(
-                Tools.CopyBytesFrom(new Command(RD_INFO, 0, Count)), 
+                Tools.CopyBytesFrom(new Command(RD_INFO, Address, Count)), 
                 1 + Count, 5000),
             1, Count);
         }

@@ -166,8 +166,7 @@ namespace Dallatix
             string[] Devices = DeviceManagement.FindDevicesFromGuid(Guids.DeviceSetupClassUnknownCCID).ToArray();
             foreach (string Device in Devices)
             {
-                // The prefix is compared after upper-casing, while USBDevicePath is lower case.
-                if (!Device.ToUpper().StartsWith("\\\\?\\"+USBDevicePath)) return(Device);
+                if (Device.StartsWith("\\\\?\\"+USBDevicePath, StringComparison.OrdinalIgnoreCase)) return(Device);
             }
             return null;
         }

@@ -1006,7 +1006,7 @@ namespace Dallatix
                 Block b = s.Blocks[i];
                 if ((b.StartAddress % 8) != 0) throw new ApplicationException("Invalid image");
                 if ((b.Data.Count % 8) != 0) throw new ApplicationException("Invalid image");
-                if ((b.Data.Count / 8) == 0) new ApplicationException("Invalid image");
+                if ((b.Data.Count / 8) == 0) throw new ApplicationException("Invalid image");
                 Size += b.Data.Count;
             }
             return Size;
@@ -1066,6 +1066,7 @@ namespace Dallatix
                 }
                 catch (Exception ex)
                 {
+                    Prog.Close();
                     if (TriesLeft == 0) throw ex;
                 }
                 System.Threading.Thread.Sleep(500);
