@@ -212,11 +212,12 @@ namespace Dallatix.Tests
             Seq.Tune();
             Seq.TXBegin();
             Seq.TXTimeOn(1000);
+            Seq.TXTimeOff(20000);
             Seq.TXSamples(new BitArray(new byte[] { 0xA5, 0x0F }, 12));
             Seq.RXBegin();
             Seq.RXSamples(0, 1, 20);
             Seq.End();
-            byte[] Expected = { 1, 0x48, 0xE8, 0x01, 0x00, 0xFF, 2, 4, 125, 0, 7, 12, 0, 0xA5, 0x0F, 8, 10, 0, 1, 20, 0, 0 };
+            byte[] Expected = { 1, 0x48, 0xE8, 0x01, 0x00, 0xFF, 2, 4, 125, 0, 3, 0xC4, 0x09, 7, 12, 0, 0xA5, 0x0F, 8, 10, 0, 1, 20, 0, 0 };
             Assert.Equal(Expected, Seq);
             using (Device Dev = new Device())
             {

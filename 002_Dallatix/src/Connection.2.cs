@@ -274,6 +274,7 @@ namespace Dallatix
         public IntPtr hDevice;
         public IntPtr hInterface;
         public FileIOApiDeclarations.OVERLAPPED ReadOverlapped;
+        public System.Runtime.InteropServices.GCHandle ReadOverlappedHandle; //Keeps ReadOverlapped in place while a read is pending
         public byte[] ReadBuffer;
         #endregion
 
@@ -366,7 +367,7 @@ namespace Dallatix
             SetPipePolicy(0x81, 1, 1); //Bulk IN endpoint, short packet terminate
 
             //***Prepare for asynchronous reading***
-            ReadBuffer = new byte[64];
+            ReadBuffer = GC.AllocateArray<byte>(64, true); //Pinned, as the pending read writes into it
             // A read is kept pending from the moment the port opens, and Read polls its result.
             StartRead();
         }
@@ -380,6 +381,8 @@ namespace Dallatix
             // Zero level means nothing is held, so a repeated Close does nothing.
             if (InitLevel >= 1)
                 FileIOApiDeclarations.CloseHandle(hDevice);
+            if (ReadOverlappedHandle.IsAllocated)
+                ReadOverlappedHandle.Free();
 
             //***Set port state to Closed***
             InitLevel = 0;
@@ -411,6 +414,7 @@ namespace Dallatix
             ReadOverlapped.Offset = 0;
             ReadOverlapped.OffsetHigh = 0;
             ReadOverlapped.hEvent = new IntPtr(0);
+            ReadOverlappedHandle = System.Runtime.InteropServices.GCHandle.Alloc(ReadOverlapped, System.Runtime.InteropServices.GCHandleType.Pinned);
 
             // On an overlapped read ERROR_IO_PENDING is the normal outcome; reaching the throw
             // below means the pipe call returned true at once.

@@ -65,12 +65,12 @@ namespace Dallatix
             Writer.WriteByte (LFSEQCMD_TXOFF                 );
             // This turns microseconds into samples and truncates the result. At Frequency 125000,
             // 1000 µs gives 125 samples and 10 µs gives 1 sample.
-            Writer.WriteShort(Frequency * MicroSeconds / 1000000);
+            Writer.WriteShort((int)((long)Frequency * MicroSeconds / 1000000));
         }
         public void TXTimeOn (int MicroSeconds)
         {
             Writer.WriteByte (LFSEQCMD_TXON                  );
-            Writer.WriteShort(Frequency * MicroSeconds / 1000000);
+            Writer.WriteShort((int)((long)Frequency * MicroSeconds / 1000000));
         }
         public void TXKeepOff()
         {

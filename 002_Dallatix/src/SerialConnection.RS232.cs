@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.IO.Ports;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 
@@ -199,8 +200,8 @@ namespace Dallatix
         public override void Close()
         {
             if (!IsOpen) return;
-            // The handle is closed but not reset to -1, so IsOpen stays true afterwards.
             FileIOApiDeclarations.CloseHandle(hDevice);
+            hDevice = new IntPtr(-1);
         }
 
         public override bool IsOpen
@@ -223,6 +224,7 @@ namespace Dallatix
 
             FileIOApiDeclarations.OVERLAPPED ovrlp = new FileIOApiDeclarations.OVERLAPPED();
             ovrlp.hEvent = hEvent;
+            GCHandle OverlappedHandle = GCHandle.Alloc(ovrlp, GCHandleType.Pinned); //The request writes into ovrlp until it completes
 
             if ( ! FileIOApiDeclarations.DeviceIoControl(
                                     hDevice,
@@ -246,6 +248,9 @@ namespace Dallatix
             // The device handle is always closed after the request, so the connection must be
             // reopened before further use.
             FileIOApiDeclarations.CloseHandle(hDevice);
+            hDevice = new IntPtr(-1);
+            FileIOApiDeclarations.CloseHandle(hEvent);
+            OverlappedHandle.Free();
         }
 
         public unsafe string ReadVersion()
@@ -260,6 +265,7 @@ namespace Dallatix
 
             FileIOApiDeclarations.OVERLAPPED ovrlp = new FileIOApiDeclarations.OVERLAPPED();
             ovrlp.hEvent = hEvent;
+            GCHandle OverlappedHandle = GCHandle.Alloc(ovrlp, GCHandleType.Pinned); //The request writes into ovrlp until it completes
 
             UInt32 ReturnedBytes = 0;
             byte[] Bytes = new byte[200];
@@ -281,11 +287,18 @@ namespace Dallatix
                         {
                             FileIOApiDeclarations.CancelIo(hDevice);
                         }
+                        else
+                        {
+                            FileIOApiDeclarations.GetOverlappedResult(hDevice, ovrlp, &ReturnedBytes, false);
+                        }
                     }
                 }
             }
 
             FileIOApiDeclarations.CloseHandle(hDevice);
+            hDevice = new IntPtr(-1);
+            FileIOApiDeclarations.CloseHandle(hEvent);
+            OverlappedHandle.Free();
 
             // Only the bytes the driver reported as returned are decoded; ReturnedBytes stays 0 if
             // the call did not fill it.

@@ -1084,6 +1084,7 @@ namespace Dallatix
             {
                 Connect(Prog);
                 ShowDeviceInfo(Prog.ReadVersion(), "Firmware", Prog.ReadFirmwareInfo(), null);
+                Prog.Close();
             }
             catch (Exception ex)
             {
