@@ -53,9 +53,8 @@ namespace Dallatix
 
         public override void Open()
         {
-            // Opened with access 0x80000000 (GENERIC_READ), while reports go out as feature
-            // reports.
-            Device.Open(0x09D8, 0x00A, 0x80000000);
+            // Opened with read access only, while reports go out as feature reports.
+            Device.Open(0x09D8, 0x00A, FileIOApiDeclarations.GENERIC_READ);
         }
 
         public override void WriteReport(byte[] Report)

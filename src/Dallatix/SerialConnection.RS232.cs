@@ -179,16 +179,14 @@ namespace Dallatix
 
         public override void Open()
         {
-            // 0xC0000000 is read+write access, 3 is shared read/write, 3 is OPEN_EXISTING, and
-            // 0x40000000 is FILE_FLAG_OVERLAPPED, which the overlapped DeviceIoControl calls rely
-            // on.
+            // The overlapped DeviceIoControl calls rely on FILE_FLAG_OVERLAPPED.
             hDevice = FileIOApiDeclarations.CreateFile(
                                     FindUSBDevice(),    // file name
-                                    0xC0000000,         // access mode
-                                    3,                  // share mode
+                                    FileIOApiDeclarations.GENERIC_READ | FileIOApiDeclarations.GENERIC_WRITE,
+                                    FileIOApiDeclarations.FILE_SHARE_READ | FileIOApiDeclarations.FILE_SHARE_WRITE,
                                     null,               // security attributes
-                                    3,                  // create disposition
-                                    0x40000000,         // file attributes
+                                    FileIOApiDeclarations.OPEN_EXISTING,
+                                    FileIOApiDeclarations.FILE_FLAG_OVERLAPPED,
                                     System.IntPtr.Zero  // template file
                                     );
             if (hDevice == new IntPtr(-1))
@@ -235,8 +233,8 @@ namespace Dallatix
                                 )
                 )
             {
-                // 997 is ERROR_IO_PENDING; the wait is 2 seconds before the request is cancelled.
-                if (Win32.GetLastError() == 997)
+                // The wait is 2 seconds before the request is cancelled.
+                if (Win32.GetLastError() == Win32.ERROR_IO_PENDING)
                 {
                     if (FileIOApiDeclarations.WaitForSingleObject(ovrlp.hEvent, 2000) != 0)
                     {
@@ -281,7 +279,7 @@ namespace Dallatix
                                     )
                     )
                 {
-                    if (Win32.GetLastError() == 997)
+                    if (Win32.GetLastError() == Win32.ERROR_IO_PENDING)
                     {
                         if (FileIOApiDeclarations.WaitForSingleObject(ovrlp.hEvent, 2000) != 0)
                         {

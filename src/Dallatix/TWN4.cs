@@ -1033,7 +1033,7 @@ namespace Dallatix
                     ByteListWriter Wr = new ByteListWriter(CommandData);
                     int Blocks;
                     int Bytes;
-                    Wr.WriteByte((byte)(Crypted ? 0x02 : 0x0E), "");
+                    Wr.WriteByte(Crypted ? Programmer.WR_MEM : Programmer.WR_APP, "");
                     Wr.WriteUInt((uint)(b.StartAddress + j), "");
                     Blocks = (b.Data.Count - j) / 8;
                     if (Blocks > 128) Blocks = 128;

@@ -23,7 +23,7 @@ namespace Dallatix
         {
             // 2520 and 1060 are the decimal forms of VID 0x09D8 and PID 0x0424, the ids checked in
             // DeviceThere.
-            Device.Open(2520, 1060, 0x80000000); //Read
+            Device.Open(2520, 1060, FileIOApiDeclarations.GENERIC_READ);
         }
 
         public override void WriteReport(byte[] Report)
@@ -137,7 +137,7 @@ namespace Dallatix
 
         public override void Open()
         {
-            Device.Open(2520, 1062, 0x80000000); //Read
+            Device.Open(2520, 1062, FileIOApiDeclarations.GENERIC_READ);
         }
 
         public override void WriteReport(byte[] Report)
@@ -189,9 +189,9 @@ namespace Dallatix
 
         public override void Open()
         {
-            // 1030 is PID 0x0406; 0xC0000000 asks for read and write access, since this reader
-            // takes output reports instead of feature reports.
-            Device.Open(2520, 1030, 0xC0000000); //Read/Write
+            // 1030 is PID 0x0406; read and write access are asked for, since this reader takes
+            // output reports instead of feature reports.
+            Device.Open(2520, 1030, FileIOApiDeclarations.GENERIC_READ | FileIOApiDeclarations.GENERIC_WRITE);
         }
 
         public override void WriteReport(byte[] Report)
@@ -413,7 +413,7 @@ namespace Dallatix
             ReadOverlapped = new FileIOApiDeclarations.OVERLAPPED();
             ReadOverlapped.Offset = 0;
             ReadOverlapped.OffsetHigh = 0;
-            ReadOverlapped.hEvent = new IntPtr(0);
+            ReadOverlapped.hEvent = IntPtr.Zero;
             ReadOverlappedHandle = System.Runtime.InteropServices.GCHandle.Alloc(ReadOverlapped, System.Runtime.InteropServices.GCHandleType.Pinned);
 
             // On an overlapped read ERROR_IO_PENDING is the normal outcome; reaching the throw

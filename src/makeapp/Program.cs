@@ -60,9 +60,9 @@ namespace makeapp {
         }
       }
       public void Decrypt(uint[] Vector) {
-        // Sum starts at Delta times Rounds modulo 2^32, because -1640531527 is Delta as a signed
-        // int, so Decrypt runs the Encrypt rounds backwards.
-        uint Sum = (uint)(-1640531527 * Rounds);
+        // Sum starts at Delta times Rounds modulo 2^32, so Decrypt runs the Encrypt rounds
+        // backwards.
+        uint Sum = Delta * (uint)Rounds;
         for (int i = 0; i < Rounds; i++) {
           Vector[1] -= ((((Vector[0] << 4) ^ (Vector[0] >> 5)) + Vector[0]) ^ (Sum + Key[(Sum >> 11) & 3]));
           Sum -= Delta;
@@ -231,7 +231,7 @@ namespace makeapp {
       if (Info.RangeUsed(0x300, 4) || Info.RangeUsed(0x310, 16) ||
           (Info.RangeUsed(0x200, 8) && GenerateIV) ||
           ((Info.GetValue(0) & 8) != 0) ||
-          ((Info.GetValue(16) & 64) != 0))
+          ((Info.GetValue(16) & TWN4.DeviceType.EncryptedBitMask) != 0))
         throw new ApplicationException("Firmware is already custom encrypted");
       Info.SetString(0x300, Global.CustomKeyName);
       if (Global.CustomKey == null)
@@ -252,7 +252,7 @@ namespace makeapp {
         InitVector = Tools.FillBytes(0x00, 8);
 
       Info.SetValue(0, Info.GetValue(0) | 8);
-      Info.SetValue(16, Info.GetValue(16) | 64);
+      Info.SetValue(16, Info.GetValue(16) | TWN4.DeviceType.EncryptedBitMask);
 
       TCBC CBC = new TCBC();
       CBC.Store(InitVector);
