@@ -161,7 +161,7 @@ namespace Dallatix
             {
                 //ATMinstr: Store as Little Indian
                 //ARMDataWord: Store as Little Indian
-                uint Word = (uint)Data[i];
+                uint Word = Data[i];
                 for (int j = 0; j < BytesPerWord; j++)
                 {
                     // Write8 keeps only the low byte, then the word shifts right so the next byte

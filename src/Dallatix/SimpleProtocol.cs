@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Runtime.InteropServices;
-using Dallatix;
 
 
 namespace Dallatix
@@ -1365,7 +1364,7 @@ public class SimpleProtocol
 	{
 		SimplePacket Command	= new SimplePacket(API_LF, 0x00);
 		Command.Writer.WriteShort(TXSequence.Count);
-		Command.Writer.WriteBytes((List<byte>)TXSequence);
+		Command.Writer.WriteBytes(TXSequence);
 		// Each received sample takes 2 bytes, so the byte count is twice the sample count.
 		// Example: 100 samples are requested as 200 bytes.
 		Command.Writer.WriteShort(2*RXSampleCount); // count of bytes, not int (=4 bytes)
@@ -1791,7 +1790,7 @@ public class SimpleProtocol
 		Command.Writer.WriteByte(CryptoEnv);
 		Command.Writer.WriteByte(Key.Length);
 		Command.Writer.WriteBytes(Key);
-		Command.Writer.WriteByte((byte)KeyVersion);
+		Command.Writer.WriteByte(KeyVersion);
 		SimplePacket Response			= TXRX(Command);
 		
 		return Response.ReadBool();
@@ -1885,8 +1884,8 @@ public class SimpleProtocol
 			List<byte> ByteList			= new List<byte>();
 			ByteListWriter Writer		= new ByteListWriter(ByteList);
 			
-			Writer.WriteByte((byte)FileType);
-			Writer.WriteByte((byte)CommSet);
+			Writer.WriteByte(FileType);
+			Writer.WriteByte(CommSet);
 			Writer.WriteUShort((ushort)AccessRights);
 			Writer.WriteInt(DataFileSettings.FileSize);
 			// Three zero 32-bit words pad the block to 20 bytes: 1+1+2+4+12. This matches the
