@@ -774,7 +774,7 @@ namespace Dallatix
 
 
 
-        private string ReadSerialRepsonse(SerialConnection Conn)
+        private string ReadSerialResponse(SerialConnection Conn)
         {
             try
             {
@@ -874,13 +874,13 @@ namespace Dallatix
                 {
                     Log.WriteLine("Found USB CDC device.");
                     CDCConnection Conn = new CDCConnection();
-                    VersionString = ReadSerialRepsonse(Conn);
+                    VersionString = ReadSerialResponse(Conn);
                 }
                 else if (CCIDCDCConnection.DeviceThere())
                 {
                     Log.WriteLine("Found USB CCID+CDC device.");
                     CCIDCDCConnection Conn = new CCIDCDCConnection();
-                    VersionString = ReadSerialRepsonse(Conn);
+                    VersionString = ReadSerialResponse(Conn);
                 }
                 else if (CCIDConnection.DeviceThere())
                 {
@@ -893,7 +893,7 @@ namespace Dallatix
                 {
                     Log.WriteLine("Found Toshiba device.");
                     USBToshibaConnection Conn = new USBToshibaConnection();
-                    VersionString = ReadSerialRepsonse(Conn);
+                    VersionString = ReadSerialResponse(Conn);
                 }
                 else if (DallatixReportConnection.DeviceThere())
                 {
@@ -908,7 +908,7 @@ namespace Dallatix
             else
             {
                 RS232Connection Conn = new RS232Connection(PortName);
-                VersionString = ReadSerialRepsonse(Conn);
+                VersionString = ReadSerialResponse(Conn);
             }
             return VersionString;
         }

@@ -108,11 +108,11 @@ namespace makeosdp
                 {
                     // Four bytes give two big-endian 16-bit values, e.g. "00050003" gives
                     // BranchVersion 5 and MinBranchVersion 3.
-                    byte[] m = Tools.ConvTwoHexCharsPerByteToBytes(BranchAndMinBranch);
-                    if (m == null) throw new ApplicationException( "Illegal hex bytes in the meta info" );
-                    if (m.Length != 4) throw new ApplicationException( "Four bytes are expected for the meta info" );
-                    BranchVersion = m[0] * 256 + m[1];
-                    MinBranchVersion = m[2] * 256 + m[3];
+                    byte[] MetaInfo = Tools.ConvTwoHexCharsPerByteToBytes(BranchAndMinBranch);
+                    if (MetaInfo == null) throw new ApplicationException( "Illegal hex bytes in the meta info" );
+                    if (MetaInfo.Length != 4) throw new ApplicationException( "Four bytes are expected for the meta info" );
+                    BranchVersion = MetaInfo[0] * 256 + MetaInfo[1];
+                    MinBranchVersion = MetaInfo[2] * 256 + MetaInfo[3];
                     continue;
                 }
 

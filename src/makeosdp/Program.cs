@@ -43,106 +43,106 @@ namespace makeosdp
                 }
 
 
-                FlashImage i = new FlashImage( Global.InputFirmwareImage );
+                FlashImage Img = new FlashImage( Global.InputFirmwareImage );
                 bool v2 = Global.OutputHeaderVersion == 2;
 
 
-                List<byte> l = new List<byte>();
-                ByteListWriter w = new ByteListWriter( l );
+                List<byte> ImageBytes = new List<byte>();
+                ByteListWriter Writer = new ByteListWriter( ImageBytes );
 
 
                 // Header layout: version byte; for v2, a zero byte and two big-endian 16-bit
                 // branch values; then for each of firmware and app a 4-byte size, an IV length
                 // byte and the IV; then device type, 4-byte key ID, two zeroed 4-byte fields, and
                 // finally the code blocks.
-                w.WriteByte( v2 ? 0x02 : 0x00, "" );
+                Writer.WriteByte( v2 ? 0x02 : 0x00, "" );
 
                 if (v2)
                 {
-                    w.WriteByte( 0x00, "" );
+                    Writer.WriteByte( 0x00, "" );
                     // Big-endian split, e.g. 0x1234 is written as 0x12 then 0x34.
-                    w.WriteByte( Global.BranchVersion / 256, "" );
-                    w.WriteByte( Global.BranchVersion % 256, "" );
-                    w.WriteByte( Global.MinBranchVersion / 256, "" );
-                    w.WriteByte( Global.MinBranchVersion % 256, "" );
+                    Writer.WriteByte( Global.BranchVersion / 256, "" );
+                    Writer.WriteByte( Global.BranchVersion % 256, "" );
+                    Writer.WriteByte( Global.MinBranchVersion / 256, "" );
+                    Writer.WriteByte( Global.MinBranchVersion % 256, "" );
                 }
 
                 // An image may lack the firmware part; then zero size and zero IV length stand in
                 // its place so the header layout stays fixed.
-                if ( i.Firmwares.Length > 1 ) throw new ApplicationException( "Multi-BIX images are not supported" );
-                FlashImage.Firmware f = (i.Firmwares.Length == 0) ? null : i.Firmwares[ 0 ];
-                if (f != null)
+                if ( Img.Firmwares.Length > 1 ) throw new ApplicationException( "Multi-BIX images are not supported" );
+                FlashImage.Firmware Firmware = (Img.Firmwares.Length == 0) ? null : Img.Firmwares[ 0 ];
+                if (Firmware != null)
                 {
                     // Exactly one contiguous code block is required, because the header holds a
                     // single size per part.
-                    if ( f.Code.Blocks.Count != 1 ) throw new ApplicationException( "Invalid BIX file (code 83)" );
-                    w.WriteInt( f.Code.Blocks[ 0 ].Data.Count, "" );
-                    w.WriteByte( f.IV.Length, "" );
-                    w.WriteBytes( f.IV, "" );
+                    if ( Firmware.Code.Blocks.Count != 1 ) throw new ApplicationException( "Invalid BIX file (code 83)" );
+                    Writer.WriteInt( Firmware.Code.Blocks[ 0 ].Data.Count, "" );
+                    Writer.WriteByte( Firmware.IV.Length, "" );
+                    Writer.WriteBytes( Firmware.IV, "" );
                 }
                 else
                 {
-                    w.WriteInt( 0, "" );
-                    w.WriteByte( 0, "" );
+                    Writer.WriteInt( 0, "" );
+                    Writer.WriteByte( 0, "" );
                 }
-                if (i.Apps.Length > 1) throw new ApplicationException( "Multi-app images are not supported" );
-                if (i.Apps.Length == 0) throw new ApplicationException( "Image does not contain an app" );
-                FlashImage.App a = i.Apps[ 0 ];
-                if ( a.Code.Blocks.Count != 1 ) throw new ApplicationException( "Invalid BIX file (code 84)" );
-                w.WriteInt( a.Code.Blocks[ 0 ].Data.Count, "" );
+                if (Img.Apps.Length > 1) throw new ApplicationException( "Multi-app images are not supported" );
+                if (Img.Apps.Length == 0) throw new ApplicationException( "Image does not contain an app" );
+                FlashImage.App App = Img.Apps[ 0 ];
+                if ( App.Code.Blocks.Count != 1 ) throw new ApplicationException( "Invalid BIX file (code 84)" );
+                Writer.WriteInt( App.Code.Blocks[ 0 ].Data.Count, "" );
                 // An IV is written only for a custom-encrypted app; otherwise its length byte is 0
                 // and no IV bytes follow.
-                if (a.CustomEncrypted)
+                if (App.CustomEncrypted)
                 {
-                    w.WriteByte( a.IV.Length, "" );
-                    w.WriteBytes( a.IV, "" );
+                    Writer.WriteByte( App.IV.Length, "" );
+                    Writer.WriteBytes( App.IV, "" );
                 }
                 else
                 {
-                    w.WriteByte( 0, "" );
+                    Writer.WriteByte( 0, "" );
                 }
 
                 // Device type comes from the firmware when present, else from the app.
-                if (f != null)
+                if (Firmware != null)
                 {
-                    w.WriteByte( f.ImageType.DeviceTypeValue, "" );
+                    Writer.WriteByte( Firmware.ImageType.DeviceTypeValue, "" );
                 }
                 else
                 {
-                    w.WriteByte( a.ImageType.DeviceTypeValue, "" );
+                    Writer.WriteByte( App.ImageType.DeviceTypeValue, "" );
                 }
 
-                if (i.KeyID != null)
+                if (Img.KeyID != null)
                 {
                     // The key-ID field is a fixed four bytes; a missing key ID is written as four
                     // zero bytes.
-                    if ( i.KeyID.Length != 4 ) throw new ApplicationException( String.Format( "Key ID is {0} instead of expected {1} bytes", i.KeyID.Length, 4 ) );
-                    w.WriteBytes( i.KeyID, "" );
+                    if ( Img.KeyID.Length != 4 ) throw new ApplicationException( String.Format( "Key ID is {0} instead of expected {1} bytes", Img.KeyID.Length, 4 ) );
+                    Writer.WriteBytes( Img.KeyID, "" );
                 }
                 else
                 {
-                    w.WriteBytes( new byte[ 4 ], "" );
+                    Writer.WriteBytes( new byte[ 4 ], "" );
                 }
 
-                w.WriteBytes( new byte[ 4 ], "" );
+                Writer.WriteBytes( new byte[ 4 ], "" );
 
-                w.WriteBytes( new byte[ 4 ], "" );
+                Writer.WriteBytes( new byte[ 4 ], "" );
 
-                if (f != null)
+                if (Firmware != null)
                 {
                     // Code follows the header in the same order as the sizes: firmware first, then
                     // app, with gaps filled with 0xff.
-                    w.WriteBytes( f.Code.GetBytesDefault( f.Code.Blocks[ 0 ].StartAddress, f.Code.Blocks[ 0 ].Data.Count, 0xff ), "" );
+                    Writer.WriteBytes( Firmware.Code.GetBytesDefault( Firmware.Code.Blocks[ 0 ].StartAddress, Firmware.Code.Blocks[ 0 ].Data.Count, 0xff ), "" );
                 }
 
-                w.WriteBytes( a.Code.GetBytesDefault( a.Code.Blocks[ 0 ].StartAddress, a.Code.Blocks[ 0 ].Data.Count, 0xff ), "" );
+                Writer.WriteBytes( App.Code.GetBytesDefault( App.Code.Blocks[ 0 ].StartAddress, App.Code.Blocks[ 0 ].Data.Count, 0xff ), "" );
 
 
                 // FileMode.Create overwrites an existing output file; nothing is written unless
                 // every check above has passed.
-                using ( FileStream F = new FileStream( Global.OutputOSDPImage, FileMode.Create ) )
+                using ( FileStream Stream = new FileStream( Global.OutputOSDPImage, FileMode.Create ) )
                 {
-                    F.Write( l.ToArray(), 0, l.Count );
+                    Stream.Write( ImageBytes.ToArray(), 0, ImageBytes.Count );
                 }
             }
             catch ( System.Exception e )
