@@ -106,11 +106,6 @@ namespace Dallatix
             return Bytes;
         }
 
-        public static byte[] ConvHexStringToBytes1(string HexString)
-        {
-            return ConvTwoHexCharsPerByteToBytes(HexString);
-        }
-
         /// <summary>
         /// The first device instance id that the driver's service lists in the registry and that
         /// starts with DevicePathPrefix, or null. Windows only.

@@ -124,7 +124,7 @@ namespace makeapp {
         else if (TestOption(Arg, 'n', ref DeviceName, "device name", false))
           continue;
         else if (TestOption(Arg, 'b', ref Variable, "meta info", false)) {
-          MetaInfo = Tools.ConvHexStringToBytes1(Variable);
+          MetaInfo = Tools.ConvTwoHexCharsPerByteToBytes(Variable);
           if (MetaInfo == null)
             throw new ApplicationException("Illegal hex bytes");
           // The meta info is written at appinfo offsets 32 to 47, so 16 bytes is the room
@@ -133,7 +133,7 @@ namespace makeapp {
             throw new ApplicationException("Up to 16 bytes are allowed for the meta info");
         }
         else if (TestOption(Arg, 'k', ref CustomKeyString, "custom key", false)) {
-          CustomKey = Tools.ConvHexStringToBytes1(CustomKeyString);
+          CustomKey = Tools.ConvTwoHexCharsPerByteToBytes(CustomKeyString);
           // 32 hex characters decode to the 16-byte key that the block cipher key setup reads as
           // four words.
           if ((CustomKey == null) || (CustomKey.Length != 16))             // 32 bytes in HexString
