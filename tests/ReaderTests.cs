@@ -9,7 +9,7 @@ using Xunit;
 namespace Dallatix.Tests
 {
     /// <summary>
-    /// The library's reader jobs, over RS232 to the TWN4 stand-in.
+    /// The library's work with a reader, over RS232 to the TWN4 stand-in.
     /// </summary>
     public class ReaderTests
     {
